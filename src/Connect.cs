@@ -4,7 +4,7 @@ using Extensibility;
 using System.Windows.Forms;
 using System.IO;
 using System.Runtime.InteropServices;
-using Microsoft.Office.Core;
+using Microsoft.VisualStudio.CommandBars;
 using System.Collections;
 using VSLangProj;
 using Microsoft.Win32;
