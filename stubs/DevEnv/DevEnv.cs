@@ -31,6 +31,7 @@ namespace DevEnv {
 		public readonly Dictionary<string, List<string>> Bars = new Dictionary<string, List<string>> {
 			{ "Project", new List<string> { "Build", "Rebuild" } },
 			{ "Solution", new List<string> { "Build Solution", "Rebuild Solution" } } };
+		// The named commands by full name, each with the add-in that made it.
 		public readonly Dictionary<string, AddIn> Commands = new Dictionary<string, AddIn>();
 		readonly Dictionary<string, string> captions = new Dictionary<string, string>();
 		readonly List<Project> csharp = new List<Project>(), vb = new List<Project>(), all = new List<Project>();
@@ -68,7 +69,7 @@ namespace DevEnv {
 		}
 
 		// Writes the registration as the add-in's setup would, then connects each add-in that
-		// asks for its Commands to be made (CommandPreload) for UI setup.
+		// asks for its commands to be made (CommandPreload) for UI setup.
 		public void Setup() {
 			RegistryKey key = null;
 			foreach(string line in File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProjectCleaner.reg"))) {
