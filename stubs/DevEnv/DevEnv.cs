@@ -189,7 +189,8 @@ namespace DevEnv {
 				return condition == null || condition.Value.Contains("'" + config + "|");
 			}).Select(e => e.Value).LastOrDefault();
 			Dictionary<string, object> properties = new Dictionary<string, object>();
-			if(prop("OutputPath") != null) properties["OutputPath"] = prop("OutputPath");
+			string outputPath = prop("OutputPath");
+			if(outputPath != null) properties["OutputPath"] = outputPath;
 			properties["IntermediatePath"] = prop("IntermediateOutputPath") ?? "obj\\" + config + "\\";
 			string assembly = prop("AssemblyName"), documentation = prop("DocumentationFile");
 			object[] groups = {
