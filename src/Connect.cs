@@ -446,8 +446,8 @@ namespace Rennofen.VSAddIns.ProjectCleaner {
 	class Settings {
 		#region Constants
 		/// <summary>
-		/// Under HKEY_LOCAL_MACHINE, so writing needs rights to that hive. The key must already
-		/// exist, because SetValue does not create it.
+		/// Under HKEY_LOCAL_MACHINE, so writing needs rights to that hive. SetValue creates the key
+		/// when it does not exist yet.
 		/// </summary>
 		const string OptionsRegKey = "SOFTWARE\\Microsoft\\VisualStudio\\7.0\\AddIns\\ProjectCleaner.Connect\\Options";
 		public const string DeleteAllFilesOption = "DeleteAllFiles";
@@ -475,7 +475,7 @@ namespace Rennofen.VSAddIns.ProjectCleaner {
 		}
 		public void SetValue(string optionName, object value) {
 			RegistryKey regKey = 
-				Registry.LocalMachine.OpenSubKey(OptionsRegKey, true);			
+				Registry.LocalMachine.CreateSubKey(OptionsRegKey);			
 			regKey.SetValue(optionName, value);
 			regKey.Close();
 		}
