@@ -43,12 +43,12 @@ namespace Rennofen.VSAddIns.ProjectCleaner {
 				try {
 					Command cmd = CreateNamedCommand("CleanProject", "Clean Project","Cleans Project Outputs");
 					CommandBar projBar = 
-						(CommandBar)cmdBars["Project"];
+						cmdBars["Project"];
 					// Inserts each button at position 3 of the project and solution context menus.
 					cmd.AddControl(projBar, 3);
 					cmd = CreateNamedCommand("CleanSolution", "Clean Solution", "Cleans Solution Outputs");
 					CommandBar solBar =
-						(CommandBar)cmdBars["Solution"];
+						cmdBars["Solution"];
 					cmd.AddControl(solBar, 3);
 				} catch(Exception e) {					
 					MessageBox.Show(e.Message);
