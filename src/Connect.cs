@@ -305,13 +305,13 @@ namespace Rennofen.VSAddIns.ProjectCleaner {
 		}
 
 		private string GetProjectOutputPath() {
-			string FullPath = (string)Configuration.Properties.Item("OutputPath").Value;
-			return GetFullDirPath(FullPath);
+			string path = (string)Configuration.Properties.Item("OutputPath").Value;
+			return GetFullDirPath(path);
 		}
 
 		private string GetProjectIntermediatePath() {
-			string FullPath = (string)Configuration.Properties.Item("IntermediatePath").Value;
-			return GetFullDirPath(FullPath);
+			string path = (string)Configuration.Properties.Item("IntermediatePath").Value;
+			return GetFullDirPath(path);
 		}
 
 		/// <summary>
